@@ -38,7 +38,7 @@ internal static class UpdateFeed
     {
         for (int hop = 0; hop < 5; hop++) {
             if (url.Scheme != "https" || !url.IsDefaultPort || url.UserInfo.Length != 0
-                || url.Host != "updates.example")
+                || url.Host != "dratevo.com")
                 throw new InvalidDataException("Unexpected installer host.");
             // ResponseHeadersRead streams the installer at bounded memory.
             HttpResponseMessage response = await Http.GetAsync(url,
