@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -201,21 +200,20 @@ internal sealed class Launcher : Form
         {
             status.Text = "Checking for updates…";
             ClientRelease release = await UpdateFeed.Check(cts.Token);
-            ClientRelease info = release;
             cts.Token.ThrowIfCancellationRequested();
-            if (info.Version <= Installed)
+            if (release.Version <= Installed)
             {
                 status.Text = "You have the latest version.";
                 return;
             }
-            if (!auto && MessageBox.Show(this, "Download and install AC2:Unreal " + info.Version + "?",
+            if (!auto && MessageBox.Show(this, "Download and install AC2:Unreal " + release.Version + "?",
                 Text, MessageBoxButtons.YesNo) != DialogResult.Yes)
             {
                 paused = true; status.Text = "Update available."; return;
             }
             Directory.CreateDirectory(cache);
             installer = Path.Combine(cache, "AC2-update-" + Guid.NewGuid().ToString("N") + ".exe");
-            await UpdateFeed.Download(info, installer, p => status.Text = "Downloading " + info.Version + " · " + p + "%", cts.Token);
+            await UpdateFeed.Download(release, installer, p => status.Text = "Downloading " + release.Version + " · " + p + "%", cts.Token);
             for (int countdown = 8; countdown > 0; countdown--)
             {
                 status.Text = "Verified. The launcher will close and reopen for installation in " + countdown + "s.";
@@ -250,7 +248,7 @@ internal sealed class Launcher : Form
     [STAThread]
     private static void Main()
     {
-        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         bool fresh;
         using (new Mutex(true, @"Local\Dratevo.AC2Unreal.Launcher", out fresh))
         {
